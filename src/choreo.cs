@@ -66,8 +66,7 @@ namespace WinterSaver {
 
         public void Timeline(double t, out int scene, out float local, out float blend) {
             float len = sceneLen;
-            // A negative t would give a negative scene index here.
-            double frac = t / len; scene = ((int)Math.Floor(frac)) % 3;
+            double frac = t / len; scene = ((int)Math.Floor(frac) % 3 + 3) % 3;
             local = (float)(t - Math.Floor(frac) * len);
             // The blend runs from 0 to 1 over the last TRANS seconds of each scene and is 0 before
             // that.
