@@ -354,7 +354,7 @@ namespace WinterSaver {
             float lt1 = scene == 2 ? lt + TRANS : 0f;
             float lt0 = next == 2 ? Math.Max(0f, lt - (sceneLen - TRANS)) : 0f;
             int nA = Scene(scene, false, t, lt1);
-            swoop = scene == 2 ? SwoopAmount(lt1) * (1f - bl) : 0f;
+            swoop = scene == 2 ? SwoopAmount(lt1) * (1f - bl) : next == 2 ? SwoopAmount(lt0) * bl : 0f;
             if (bl <= 0f) { Finish(nA, t); outp = a; return nA; }
             else {
                 int nB = Scene(next, true, t, lt0);

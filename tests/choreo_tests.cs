@@ -95,6 +95,11 @@ namespace WinterSaver {
             p = Eval(ch, 2 * L - 4.45, out n);
             Assert.True(n > nRink);
             Assert.True(p.Skip(nRink).Take(n - nRink).All(q => q.S < 0.001f));
+            // The quilt's swoop fades in with it, so it runs on into scene 2 without a jump.
+            float before, after;
+            Eval(ch, 2 * L - 0.001, out n, out before); Eval(ch, 2 * L, out n, out after);
+            Assert.True(after > 0.5f);
+            Assert.Equal(after, before, 2);
         }
 
         [Fact]
