@@ -1,5 +1,4 @@
 using System;
-using System.Drawing.Imaging;
 
 namespace WinterSaver {
     internal class Choreo {

@@ -1,5 +1,3 @@
-using System.Drawing.Imaging;
-
 namespace WinterSaver {
     /// <summary>
     /// This is GPU handle and count data only; nothing here releases the handles.
