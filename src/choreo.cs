@@ -93,15 +93,15 @@ namespace WinterSaver {
             }, 0.95f, 0f);
         }
 
-        static bool E(float x, float y, float cx, float cy, float rx, float ry) {
+        static bool InEllipse(float x, float y, float cx, float cy, float rx, float ry) {
             float dx = (x - cx) / rx, dy = (y - cy) / ry;
             return dx * dx + dy * dy < 1f;
         }
         // 0 outside the snowman, 1 body, 2 top of the head
         static int SnowmanCell(V3 g) {
-            if (E(g.X, g.Y, 0f, 0.66f, 0.36f, 0.3f)) return g.Y > 0.78f ? 2 : 1;
-            if (E(g.X, g.Y, 0f, 0.1f, 0.55f, 0.34f)) return 1;
-            if (E(g.X, g.Y, 0f, -0.58f, 0.74f, 0.42f)) return 1;
+            if (InEllipse(g.X, g.Y, 0f, 0.66f, 0.36f, 0.3f)) return g.Y > 0.78f ? 2 : 1;
+            if (InEllipse(g.X, g.Y, 0f, 0.1f, 0.55f, 0.34f)) return 1;
+            if (InEllipse(g.X, g.Y, 0f, -0.58f, 0.74f, 0.42f)) return 1;
             return 0;
         }
 
@@ -159,9 +159,9 @@ namespace WinterSaver {
                     // This is the derivative of wd with respect to ux; it tilts figures along the
                     // local wobble.
                     float slopeD = 0.035f * (5 * Cos(ux * 5 + i * 1.7) * Sin(ux * 2.1 + i) + 2.1f * Sin(ux * 5 + i * 1.7) * Cos(ux * 2.1 + i));
-                    V3 base_ = u * ux + uW * (w + wd);
-                    float be = Beat(t - (base_ - dv).Len * 0.5f);
-                    var pos = base_ + new V3(0f, 0.012f * be, bow + 0.06f * be + 0.03f * Sin(t * 0.4 + ii) + 0.05f * dUp);
+                    V3 basePos = u * ux + uW * (w + wd);
+                    float be = Beat(t - (basePos - dv).Len * 0.5f);
+                    var pos = basePos + new V3(0f, 0.012f * be, bow + 0.06f * be + 0.03f * Sin(t * 0.4 + ii) + 0.05f * dUp);
                     float slopeA = dir + (float)Math.Atan(slopeD);
                     Q ori = Facing(kind)
                         ? Q.Axis(new V3(0f, 0f, 1f), slopeA) * Q.Axis(new V3(0f, 1f, 0f), 0.3f + 0.1f * Sin(t * 0.3 + ii))
@@ -198,23 +198,23 @@ namespace WinterSaver {
                     int ii = 1 + r * perRing + p;
                     int kind = Kind[ii];
                     float th = p / (float)perRing * (float)(2 * Math.PI) + rate * t + Hash(r, 5) * 6.28f;
-                    V3 off, tan_;
+                    V3 off, tangent;
                     if (tor) {
                         off = new V3(radius * Sin(th), amp * Sin(2 * th) * 0.8f, 0.45f * Cos(th));
-                        tan_ = new V3(radius * Cos(th), amp * 1.6f * Cos(2 * th), -0.45f * Sin(th));
+                        tangent = new V3(radius * Cos(th), amp * 1.6f * Cos(2 * th), -0.45f * Sin(th));
                     } else {
                         off = new V3(radius * Cos(th), amp * Sin(th), 0.45f * Sin(th));
-                        tan_ = new V3(-radius * Sin(th), amp * Cos(th), 0.45f * Cos(th));
+                        tangent = new V3(-radius * Sin(th), amp * Cos(th), 0.45f * Cos(th));
                     }
                     // The tangent is flipped for rings that spin backward so figures face the way
                     // they move.
-                    if (rate < 0) tan_ = tan_ * -1;
+                    if (rate < 0) tangent = tangent * -1;
                     float bt = Beat(t - 0.2f * off.Len);
                     arr[ii].P = cen + off + new V3(0f, 0.012f * Sin(t * 2.2 + p), 0.05f * bt);
                     if (Facing(kind)) {
-                        float yaw = Math.Max(-0.5f, Math.Min(0.5f, (float)Math.Atan2(tan_.Y, Math.Abs(tan_.X))));
-                        arr[ii].R = Q.Axis(new V3(0f, 0f, 1f), tan_.X < 0 ? -yaw : yaw) * Q.Axis(new V3(0f, 1f, 0f), tan_.X < 0 ? (float)Math.PI : 0f)
-                                  * Q.Axis(new V3(1f, 0f, 0f), 0.25f * (tan_.X < 0 ? -1 : 1) * Sin(th * 2));
+                        float yaw = Math.Max(-0.5f, Math.Min(0.5f, (float)Math.Atan2(tangent.Y, Math.Abs(tangent.X))));
+                        arr[ii].R = Q.Axis(new V3(0f, 0f, 1f), tangent.X < 0 ? -yaw : yaw) * Q.Axis(new V3(0f, 1f, 0f), tangent.X < 0 ? (float)Math.PI : 0f)
+                                  * Q.Axis(new V3(1f, 0f, 0f), 0.25f * (tangent.X < 0 ? -1 : 1) * Sin(th * 2));
                     } else {
                         arr[ii].R = Q.Axis(new V3(0f, 0f, 1f), 0.2f * Sin(th)) * Q.Axis(new V3(0f, 1f, 0f), 0.3f * Sin(t * 0.4 + ii * 1.3));
                     }
@@ -255,8 +255,8 @@ namespace WinterSaver {
         int SceneQuilt(bool toB, float t, float lt) {
             Pose S = default(Pose), C = default(Pose);
             float aspect = Aspect; const int rows = 1;
-            float Q_ = 0.235f * dens;
-            int cols = (int)Math.Ceiling(2 * aspect / Q_), nRows = (int)Math.Ceiling(2 * rows / Q_), n = cols * nRows;
+            float spacing = 0.235f * dens;
+            int cols = (int)Math.Ceiling(2 * aspect / spacing), nRows = (int)Math.Ceiling(2 * rows / spacing), n = cols * nRows;
             Ensure(n);
             Pose[] arr = toB ? b : a;
             // The loop is split into three strands, with figure ii on strand ii % 3, and the count
@@ -267,7 +267,7 @@ namespace WinterSaver {
             float span = (float)Math.Sqrt(aspect * aspect + rows * rows);
             for (int ii = 0; ii < n; ii++) {
                 int iC = ii % cols, iR = ii / cols;
-                var q = new V3((iC - (cols - 1) * 0.5f) * Q_, (iR - (nRows - 1) * 0.5f) * Q_, 0f);
+                var q = new V3((iC - (cols - 1) * 0.5f) * spacing, (iR - (nRows - 1) * 0.5f) * spacing, 0f);
                 float dist = q.Len / span;
                 int cell = SnowmanCell(q);
                 bool inMan = cell > 0;
@@ -289,16 +289,16 @@ namespace WinterSaver {
 
                 int cr = ii % 3;
                 float ang = (float)((ii / 3) / (float)perStrand * 2f * Math.PI + t * 0.16f);
-                V3 base_ = Loop(ang, morphA, t);
-                V3 tg = Loop(ang + 0.01f, morphA, t) - base_; var tN = tg.Norm;
+                V3 basePos = Loop(ang, morphA, t);
+                V3 tg = Loop(ang + 0.01f, morphA, t) - basePos; var tN = tg.Norm;
                 V3 trN = V3.Cross(tN, new V3(0f, 0f, 1f)).Norm; var bin = V3.Cross(tN, trN);
                 // Strands 0 and 1 twist around the centre path half a turn apart; strand 2 stays
                 // on it. The twist shrinks as the loop becomes the mitten.
                 if (cr < 2) {
                     float sp = ang * 6f + t * 0.8f + cr * 3.14159f;
-                    base_ = base_ + (trN * Cos(sp) + bin * Sin(sp)) * (0.18f - 0.15f * morphA);
+                    basePos = basePos + (trN * Cos(sp) + bin * Sin(sp)) * (0.18f - 0.15f * morphA);
                 }
-                C.P = new V3(base_.X * 1.05f, base_.Y, base_.Z - 0.15f);
+                C.P = new V3(basePos.X * 1.05f, basePos.Y, basePos.Z - 0.15f);
                 if (Facing(kind)) {
                     float yaw = Math.Max(-0.6f, Math.Min(0.6f, (float)Math.Atan2(tN.Y, Math.Abs(tN.X))));
                     C.R = Q.Axis(new V3(0f, 0f, 1f), tN.X < 0 ? -yaw : yaw) * Q.Axis(new V3(0f, 1f, 0f), tN.X < 0 ? (float)Math.PI : 0f);
