@@ -122,7 +122,7 @@ namespace WinterSaver {
             float len = (3f + 1.5f * Hash(sd, 28)) / dur;
             if (Hash(sd, 29) < 0.3f && ph < len) {
                 float sw = 0.5f - 0.5f * Cos(Math.PI * ph / len);
-                s = s * Q.Axis(new V3(0f, 1f, 0f), sw * 6.2831855f * (Hash(sd, 34) < 0.5f ? -1f : 1f));
+                s = s * Q.Axis(new V3(0f, 1f, 0f), sw * (float)(2 * Math.PI) * (Hash(sd, 34) < 0.5f ? -1f : 1f));
             }
             return s;
         }
@@ -361,7 +361,7 @@ namespace WinterSaver {
                 Ensure(n);
                 for (int i = 0; i < n; i++) {
                     // When the two scenes have different counts, the missing side falls back to
-                    // the other buffer's pose, and lines 324 and 331 force its size and tint to
+                    // the other buffer's pose, and the size and tint lines below force those to
                     // zero so the extra figures grow from or shrink to nothing.
                     Pose pa = i < nA ? a[i] : b[i], pb = i < nB ? b[i] : a[i];
                     float sa = i < nA ? pa.S : 0f, sb = i < nB ? pb.S : 0f;
