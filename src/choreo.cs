@@ -64,12 +64,11 @@ namespace WinterSaver {
         }
 
         public void Timeline(double t, out int scene, out float local, out float blend) {
-            float len = sceneLen;
-            double frac = t / len; scene = ((int)Math.Floor(frac) % 3 + 3) % 3;
-            local = (float)(t - Math.Floor(frac) * len);
+            double frac = t / sceneLen; scene = ((int)Math.Floor(frac) % 3 + 3) % 3;
+            local = (float)(t - Math.Floor(frac) * sceneLen);
             // The blend runs from 0 to 1 over the last TRANS seconds of each scene and is 0 before
             // that.
-            blend = local > len - TRANS ? Smooth((local - (len - TRANS)) / TRANS) : 0f;
+            blend = local > sceneLen - TRANS ? Smooth((local - (sceneLen - TRANS)) / TRANS) : 0f;
         }
 
         public float[] Palette(double t) {
@@ -254,9 +253,9 @@ namespace WinterSaver {
 
         int SceneQuilt(bool toB, float t, float lt) {
             Pose S = default(Pose), C = default(Pose);
-            float aspect = Aspect; const int rows = 1;
+            float aspect = Aspect; const int halfHeight = 1;
             float spacing = 0.235f * dens;
-            int cols = (int)Math.Ceiling(2 * aspect / spacing), nRows = (int)Math.Ceiling(2 * rows / spacing), n = cols * nRows;
+            int cols = (int)Math.Ceiling(2 * aspect / spacing), nRows = (int)Math.Ceiling(2 * halfHeight / spacing), n = cols * nRows;
             Ensure(n);
             Pose[] arr = toB ? b : a;
             // The loop is split into three strands, with figure ii on strand ii % 3, and the count
@@ -264,7 +263,7 @@ namespace WinterSaver {
             int perStrand = (n + 3 - 1) / 3;
             float cyc = Mod(lt, CYC);
             float morphA = Morph(cyc);
-            float span = (float)Math.Sqrt(aspect * aspect + rows * rows);
+            float span = (float)Math.Sqrt(aspect * aspect + halfHeight * halfHeight);
             for (int ii = 0; ii < n; ii++) {
                 int iC = ii % cols, iR = ii / cols;
                 var q = new V3((iC - (cols - 1) * 0.5f) * spacing, (iR - (nRows - 1) * 0.5f) * spacing, 0f);
